@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using CydeRex;
-using CydeRex.Extensions;
 using CydeRex.Settings;
 using Serilog;
 using Rebex.IO.Compression;
@@ -21,7 +20,6 @@ using CydeRex.Data.AppDb;
 using System.Text;
 using SD.LLBLGen.Pro.ORMSupportClasses;
 using System.Threading;
-using CydeRex.Shared.Dal.TypedViewClasses;
 using CydeRex.Shared.Dal.EntityClasses;
 using CydeRex.Shared.Dal.DatabaseSpecific;
 

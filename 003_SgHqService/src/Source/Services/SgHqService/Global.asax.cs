@@ -12,7 +12,6 @@ using Serilog;
 using ServiceStack.Text;
 using CydeRex;
 using CydeRex.Data;
-using CydeRex.Biz;
 using CydeRex.Data.AppDb;
 using LDataAccessAdapterBase = SD.LLBLGen.Pro.ORMSupportClasses.DataAccessAdapterBase;
 

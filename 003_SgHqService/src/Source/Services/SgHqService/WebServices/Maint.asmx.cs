@@ -13,7 +13,6 @@ using CydeRex.Settings;
 using CydeRex.Shared.Biz;
 using CydeRex.Shared.Dal.DatabaseSpecific;
 using CydeRex.Shared.Dal.EntityClasses;
-using CydeRex.Shared.Dal.FactoryClasses;
 using CydeRex.Shared.Dal.HelperClasses;
 using LDataAccessAdapterBase = SD.LLBLGen.Pro.ORMSupportClasses.DataAccessAdapterBase;
 
@@ -67,7 +66,7 @@ namespace CydeRex.Hq.WebServices
 					return response;
 				}
 
-				using (var dba = Utils.NewAdapter(ConnectionType.Dw))
+				using (var dba = Utils.NewAdapter(ConnectionType.Normal))
 				{
 					var requestId = NewRequestId();
 

@@ -1,0 +1,1 @@
+<%@ Application Inherits="SgHqService.Global" Language="C#" %>

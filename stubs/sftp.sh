@@ -1,0 +1,30 @@
+#!/usr/bin/env bash
+# Starts the warehouse's SFTP server for OblaRel's download: Debian's openssh-server on 127.0.0.1 port 22
+# (run as root), with the user and password of the settings seed and its folder SwatFtpPath (with archiv/).
+set -euo pipefail
+repo=$(cd "$(dirname "$0")/.." && pwd)
+state=$repo/.state
+[ "$(id -u)" = 0 ] || { echo "$0 must run as root (it adds the SFTP user and listens on port 22)" >&2; exit 1; }
+[ -x /usr/sbin/sshd ] || DEBIAN_FRONTEND=noninteractive apt-get install -y -q openssh-server >/dev/null
+
+id swat >/dev/null 2>&1 || useradd -M -d "$state/sftp" -s /usr/sbin/nologin swat
+echo "swat:swat-sftp" | chpasswd
+mkdir -p "$state/sftp/outbound/archiv" "$state/ssh" /run/sshd
+chown -R swat "$state/sftp"
+[ -f "$state/ssh/host_key" ] || ssh-keygen -q -t ed25519 -N "" -f "$state/ssh/host_key"
+cat > "$state/ssh/sshd_config" <<CONF
+ListenAddress 127.0.0.1
+Port 22
+HostKey $state/ssh/host_key
+PidFile $state/ssh/sshd.pid
+PasswordAuthentication yes
+KbdInteractiveAuthentication no
+UsePAM no
+AllowUsers swat
+Subsystem sftp internal-sftp
+ForceCommand internal-sftp
+CONF
+if ! { [ -f "$state/ssh/sshd.pid" ] && kill -0 "$(cat "$state/ssh/sshd.pid")" 2>/dev/null; }; then
+	/usr/sbin/sshd -f "$state/ssh/sshd_config"
+fi
+echo "SFTP server on 127.0.0.1:22 (user swat, folder $state/sftp/outbound)"
