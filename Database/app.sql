@@ -46,18 +46,18 @@ CREATE TABLE receivedetail (receiveid int, upc text, quantity numeric(9,2), cost
 CREATE TABLE returndetail (receiveid int, upc text, quantity numeric(9,2), cost numeric(9,2), PRIMARY KEY (receiveid, upc));
 CREATE TABLE price_audit_detail (row_id int PRIMARY KEY, storeid smallint, upc text, oldprice numeric(9,2), newprice numeric(9,2), audittime timestamp);
 
--- HqImport's staging tables: the target's columns and the session that loaded them
-CREATE TABLE maint_staging_productprice (LIKE productprice, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_productstore (LIKE productstore, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_register4680 (LIKE register4680, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_receiveheader (LIKE receiveheader, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_receivedetail (LIKE receivedetail, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_returndetail (LIKE returndetail, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_productbatchheader (LIKE productbatchheader, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_productbatchstore (LIKE productbatchstore, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_productbatchdetail (LIKE productbatchdetail, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_price_audit_detail (LIKE price_audit_detail, session_key text, seq int, loaded_time timestamp);
-CREATE TABLE maint_staging_audit (LIKE audit, session_key text, seq int, loaded_time timestamp);
+-- HqImport's staging tables: the target's columns (without its constraints) and the session that loaded them
+CREATE TABLE maint_staging_productprice AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM productprice WITH NO DATA;
+CREATE TABLE maint_staging_productstore AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM productstore WITH NO DATA;
+CREATE TABLE maint_staging_register4680 AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM register4680 WITH NO DATA;
+CREATE TABLE maint_staging_receiveheader AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM receiveheader WITH NO DATA;
+CREATE TABLE maint_staging_receivedetail AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM receivedetail WITH NO DATA;
+CREATE TABLE maint_staging_returndetail AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM returndetail WITH NO DATA;
+CREATE TABLE maint_staging_productbatchheader AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM productbatchheader WITH NO DATA;
+CREATE TABLE maint_staging_productbatchstore AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM productbatchstore WITH NO DATA;
+CREATE TABLE maint_staging_productbatchdetail AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM productbatchdetail WITH NO DATA;
+CREATE TABLE maint_staging_price_audit_detail AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM price_audit_detail WITH NO DATA;
+CREATE TABLE maint_staging_audit AS SELECT *, ''::text AS session_key, 0 AS seq, now()::timestamp AS loaded_time FROM audit WITH NO DATA;
 
 CREATE PROCEDURE ApplyMaintBatch_productprice_change(SessionKey text) LANGUAGE plpgsql AS $$ BEGIN
 	CALL apply_maint_batch('productprice', SessionKey, 'change'); END $$;
