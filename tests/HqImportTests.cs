@@ -39,7 +39,7 @@ namespace CydeRex.Tests
 			return fileName;
 		}
 
-		static string DoWork() => Behind.Log(() => Behind.Call(HqImport, "DoWork"));
+		internal static string DoWork() => Behind.Log(() => Behind.Call(HqImport, "DoWork"));
 
 		static byte[] Zip(params (string Name, string Text)[] entries)
 		{
@@ -52,7 +52,7 @@ namespace CydeRex.Tests
 		}
 
 		/// <summary>a store's dataset package: each table with the target's columns and two rows (keys 30001, 30002)</summary>
-		static byte[] DatasetPackage(ConnectionType type, IEnumerable<(string DataSet, string Db)> tables)
+		internal static byte[] DatasetPackage(ConnectionType type, IEnumerable<(string DataSet, string Db)> tables)
 		{
 			using (var ds = new DataSet("ZippedDataset"))
 			using (var cn = Behind.Db(type))
@@ -72,7 +72,7 @@ namespace CydeRex.Tests
 		}
 
 		/// <summary>the rows of a package's (keys 30001, 30002); delete: remove what an earlier run left</summary>
-		static int Count(ConnectionType type, string table, bool delete = false) =>
+		internal static int Count(ConnectionType type, string table, bool delete = false) =>
 			Behind.Db(type).QuerySingle<int>($"{(delete ? "WITH d AS (DELETE" : "SELECT count(*)")} FROM {table} WHERE ({table}::text) ~ '^\\(T?3000(1|2),'{(delete ? " RETURNING 1) SELECT count(*) FROM d" : "")}");
 
 		[Theory]
