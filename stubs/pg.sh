@@ -10,6 +10,7 @@ hash=$(echo "$repo $(id -u)" | md5sum | cut -c1-8)
 pgdata=${TMPDIR:-/tmp}/cyderex-pg-$hash
 port=${CYDEREX_PGPORT:-$((55000 + 0x${hash:0:3} % 900))}
 bin=/usr/lib/postgresql/15/bin
+cd /	# the postgres user may not reach the checkout: it gets the SQL on stdin
 
 if [ ! -x $bin/postgres ]; then
 	[ "$(id -u)" = 0 ] || { echo "postgresql 15 is missing: install it as root (apt-get install postgresql)" >&2; exit 1; }
@@ -32,8 +33,8 @@ if [ "$(cat "$pgdata/loaded" 2>/dev/null)" != "$sum" ]; then
 	psql_pg -d postgres -c "DROP DATABASE IF EXISTS app WITH (FORCE)" -c "DROP DATABASE IF EXISTS dw WITH (FORCE)" \
 		-c "DROP ROLE IF EXISTS cyderex" -c "CREATE ROLE cyderex LOGIN PASSWORD 'cyderex'" \
 		-c "CREATE DATABASE app OWNER cyderex" -c "CREATE DATABASE dw OWNER cyderex"
-	psql_pg -d app -v state="$state" -c "SET ROLE cyderex" -f "$repo/Database/maint.sql" -f "$repo/Database/app.sql" -f "$repo/Database/seed.sql"
-	psql_pg -d dw -c "SET ROLE cyderex" -f "$repo/Database/maint.sql" -f "$repo/Database/dw.sql"
+	(echo "SET ROLE cyderex;"; cat "$repo"/Database/{maint,app,seed}.sql) | psql_pg -d app -v state="$state"
+	(echo "SET ROLE cyderex;"; cat "$repo"/Database/{maint,dw}.sql) | psql_pg -d dw
 	echo "$sum" | as_pg tee "$pgdata/loaded" >/dev/null
 fi
 

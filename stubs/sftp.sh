@@ -24,7 +24,7 @@ AllowUsers swat
 Subsystem sftp internal-sftp
 ForceCommand internal-sftp
 CONF
-if ! { [ -f "$state/ssh/sshd.pid" ] && kill -0 "$(cat "$state/ssh/sshd.pid")" 2>/dev/null; }; then
+if ! (exec 3<>/dev/tcp/127.0.0.1/22) 2>/dev/null; then
 	/usr/sbin/sshd -f "$state/ssh/sshd_config"
 fi
 echo "SFTP server on 127.0.0.1:22 (user swat, folder $state/sftp/outbound)"
