@@ -71,9 +71,19 @@ namespace CydeRex.Tests
 			}
 		}
 
-		/// <summary>the rows of a package's (keys 30001, 30002); delete: remove what an earlier run left</summary>
-		internal static int Count(ConnectionType type, string table, bool delete = false) =>
-			Behind.Db(type).QuerySingle<int>($"{(delete ? "WITH d AS (DELETE" : "SELECT count(*)")} FROM {table} WHERE ({table}::text) ~ '^\\(T?3000(1|2),'{(delete ? " RETURNING 1) SELECT count(*) FROM d" : "")}");
+		/// <summary>the rows of a package's (keys 30001, 30002)</summary>
+		static string PackageRows(string table) => $"FROM {table} WHERE ({table}::text) ~ '^\\(T?3000(1|2),'";
+
+		internal static int Count(ConnectionType type, string table)
+		{
+			using (var cn = Behind.Db(type)) return cn.QuerySingle<int>("SELECT count(*) " + PackageRows(table));
+		}
+
+		/// <summary>removes what an earlier run left</summary>
+		internal static void DeleteRows(ConnectionType type, string table)
+		{
+			using (var cn = Behind.Db(type)) cn.Execute("DELETE " + PackageRows(table));
+		}
 
 		[Theory]
 		[InlineData("productprice", "ProductPrice=productprice")]
@@ -88,7 +98,7 @@ namespace CydeRex.Tests
 			var type = profile == "realtime_sales_summary" ? ConnectionType.Dw : ConnectionType.Normal;
 			var tables = tableList.Split(',').Select(t => (t.Split('=')[0], t.Split('=')[1])).ToList();
 			var package = DatasetPackage(type, tables);
-			tables.ForEach(t => Count(type, t.Item2, true));
+			tables.ForEach(t => DeleteRows(type, t.Item2));
 
 			var file = Queue(profile, "change", package);
 			var log = DoWork();
@@ -114,7 +124,7 @@ namespace CydeRex.Tests
 		public void FailedApplyRollsBackTheWholePackage()
 		{
 			var package = DatasetPackage(ConnectionType.Normal, new[] { ("ProductBatchHeader", "productbatchheader"), ("ProductBatchStore", "productbatchstore") });
-			Count(ConnectionType.Normal, "productbatchheader", true);
+			DeleteRows(ConnectionType.Normal, "productbatchheader");
 			var xml = Encoding.UTF8.GetString(new ZipArchive(new MemoryStream(package)).Entries[0].Open().ReadAllBytes());
 			// the stores come without their store id: the header is applied, the stores are refused
 			Queue("productbatchheader", "change", Zip(("ZippedDataset.xml", System.Text.RegularExpressions.Regex.Replace(xml, @"<storeid>\d+</storeid>", ""))));

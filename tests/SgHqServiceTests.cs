@@ -97,7 +97,7 @@ namespace CydeRex.Tests
 		public void UploadedPackageIsImportedByHqImport()
 		{
 			using (var cn = Behind.Db()) cn.Execute("DELETE FROM maint_queue");
-			HqImportTests.Count(ConnectionType.Normal, "productstore", true);
+			HqImportTests.DeleteRows(ConnectionType.Normal, "productstore");
 			Upload(Guid.NewGuid().ToString(), "productstore", HqImportTests.DatasetPackage(ConnectionType.Normal, new[] { ("ProductStore", "productstore") }));
 			HqImportTests.DoWork();
 			Assert.Equal(2, HqImportTests.Count(ConnectionType.Normal, "productstore"));

@@ -100,19 +100,14 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
 		internal bool HasValue(EntityField2 field) => values.ContainsKey(field);
 	}
 
-	public interface IEntityCollection2
+	public interface IEntityCollection2 : System.Collections.IList
 	{
-		EntityBase2 AddNew();
+		EntityBase2 NewEntity();
 	}
 
 	public abstract class EntityCollectionBase2<TEntity> : List<TEntity>, IEntityCollection2 where TEntity : EntityBase2, new()
 	{
-		public EntityBase2 AddNew()
-		{
-			var e = new TEntity();
-			Add(e);
-			return e;
-		}
+		public EntityBase2 NewEntity() => new TEntity();
 	}
 
 	public abstract class DataAccessAdapterBase : IDisposable
@@ -195,11 +190,15 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
 		{
 			using (var cmd = NewCommand())
 			{
-				var template = collectionToFill.AddNew();
-				((System.Collections.IList)collectionToFill).Remove(template);
+				var template = collectionToFill.NewEntity();
 				cmd.CommandText = $"SELECT {ColumnList(template)} FROM [{template.TableName}] WHERE {filterBucket.PredicateExpression.ToQueryText(cmd)}";
 				using (var rdr = cmd.ExecuteReader())
-					while (rdr.Read()) Read(rdr, collectionToFill.AddNew());
+					while (rdr.Read())
+					{
+						var entity = collectionToFill.NewEntity();
+						Read(rdr, entity);
+						collectionToFill.Add(entity);
+					}
 			}
 		}
 

@@ -36,11 +36,13 @@ namespace CydeRex.Data.AppDb
 			return Where(KeyFilter, param).FirstOrDefault();
 		}
 
+		string InsertSql(IEnumerable<string> columns) =>
+			$"INSERT INTO [{Name}] ({string.Join(", ", columns.Select(c => $"[{c}]"))}) VALUES ({string.Join(", ", columns.Select(c => "@" + c))})";
+
 		/// <summary>inserts the row; returns its new identity, or the rows inserted where the table has none</summary>
 		public int Insert(T entity)
 		{
-			var columns = Columns.Where(c => c != identity).ToList();
-			var sql = $"INSERT INTO [{Name}] ({string.Join(", ", columns.Select(c => $"[{c}]"))}) VALUES ({string.Join(", ", columns.Select(c => "@" + c))})";
+			var sql = InsertSql(Columns.Where(c => c != identity));
 			var result = identity == null ? Db.Cn.Execute(sql, entity) : Db.Cn.ExecuteScalar<int>(sql + "; SELECT CAST(SCOPE_IDENTITY() AS int)", entity);
 			if (identity != null) typeof(T).GetProperty(identity).SetValue(entity, result);
 			Db.WriteAudit(this, "I", entity);
@@ -50,7 +52,7 @@ namespace CydeRex.Data.AppDb
 		/// <summary>inserts the row with the identity value it carries (the caller has SET IDENTITY_INSERT ON)</summary>
 		public void InsertWithIdentity(T entity)
 		{
-			Db.Cn.Execute($"INSERT INTO [{Name}] ({string.Join(", ", Columns.Select(c => $"[{c}]"))}) VALUES ({string.Join(", ", Columns.Select(c => "@" + c))})", entity);
+			Db.Cn.Execute(InsertSql(Columns), entity);
 			Db.WriteAudit(this, "I", entity);
 		}
 
