@@ -79,6 +79,10 @@ namespace CydeRex.Tests
 			Assert.Equal("true", Value(result, "Successful"));
 			Assert.StartsWith("Maint batch already uploaded for  productprice, change, " + key, Value(result, "Message"));
 
+			result = Upload(key, "x/../../outside", data);
+			Assert.Equal(("false", $"Invalid file name: '{key.Replace(".", "_")}-x/../../outside.zip'"), (Value(result, "Successful"), Value(result, "ErrorMessage")));
+			Assert.False(File.Exists(Path.Combine(ChainHq.HqImport_Path, "../outside.zip")));
+
 			var moved = ChainHq.HqImport_Path + ".moved";
 			Directory.Move(ChainHq.HqImport_Path, moved);
 			try

@@ -74,6 +74,12 @@ namespace CydeRex.Hq.WebServices
 					validSessionKey += string.Format("-{0}", maintenanceBatchUploadRequest.ProfileName);
 
 					var fileName = string.Format("{0}.zip", validSessionKey);
+					if (Path.GetFileName(fileName) != fileName)
+					{
+						response.Status.Successful = false;
+						response.Status.ErrorMessage = string.Format("Invalid file name: '{0}'", fileName);
+						return response;
+					}
 
 					var mq = new EntityCollection<MaintQueueEntity>();
 					var bucket = new SD.LLBLGen.Pro.ORMSupportClasses.RelationPredicateBucket();
