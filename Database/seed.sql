@@ -1,5 +1,6 @@
 -- settings seed: the shared property sets (one XML document per class) and the rows that they name.
--- psql variable state: the folder that the start scripts create (stubs/pg.sh passes it).
+-- psql variables (stubs/pg.sh passes them): state, the folder that the start scripts create; hostkey, the
+-- SFTP server's host key fingerprint that stubs/sftp.sh read off it (empty before that: no download).
 
 INSERT INTO system_property_set (prop_set_name, prop_set_value) VALUES
 ('CydeRex.Settings.Shared', '<CydeRex.Settings.Shared><StoreNumber>1</StoreNumber><DefaultItem>0000000000001</DefaultItem>'
@@ -8,6 +9,7 @@ INSERT INTO system_property_set (prop_set_name, prop_set_value) VALUES
 ('CydeRex.Settings.TellaNex', '<CydeRex.Settings.TellaNex><SwatLoWhseSupplierId>LOWHSE</SwatLoWhseSupplierId>'
 	|| '<SwatLocalPath>' || :'state' || '/swat</SwatLocalPath><SwatFtpHost>127.0.0.1</SwatFtpHost><SwatFtpUser>swat</SwatFtpUser>'
 	|| '<SwatFtpPassword>swat-sftp</SwatFtpPassword><SwatFtpPath>' || :'state' || '/sftp/outbound</SwatFtpPath>'
+	|| '<SwatFtpHostKeyFingerprint>' || :'hostkey' || '</SwatFtpHostKeyFingerprint>'
 	|| '<SwatFpriceBatchPrefix>RETAIL</SwatFpriceBatchPrefix><SwatFpriceBatchType>1</SwatFpriceBatchType><SwatFpriceAutoRelease>true</SwatFpriceAutoRelease>'
 	|| '<SwatFSpriceBatchType>2</SwatFSpriceBatchType><SwatFSpriceAutoRelease>false</SwatFSpriceAutoRelease></CydeRex.Settings.TellaNex>');
 

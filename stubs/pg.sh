@@ -28,12 +28,13 @@ if ! as_pg $bin/pg_ctl -D "$pgdata" status >/dev/null; then
 fi
 
 psql_pg() { PGOPTIONS="-c client_min_messages=warning" as_pg psql -h "$pgdata" -p $port -U postgres -v ON_ERROR_STOP=1 -q "$@"; }
-sum=$( (echo "$state"; cat "$repo"/Database/*.sql) | md5sum)
+hostkey=$(cat "$state/ssh/fingerprint" 2>/dev/null || true)
+sum=$( (echo "$state $hostkey"; cat "$repo"/Database/*.sql) | md5sum)
 if [ "$(cat "$pgdata/loaded" 2>/dev/null)" != "$sum" ]; then
 	psql_pg -d postgres -c "DROP DATABASE IF EXISTS app WITH (FORCE)" -c "DROP DATABASE IF EXISTS dw WITH (FORCE)" \
 		-c "DROP ROLE IF EXISTS cyderex" -c "CREATE ROLE cyderex LOGIN PASSWORD 'cyderex'" \
 		-c "CREATE DATABASE app OWNER cyderex" -c "CREATE DATABASE dw OWNER cyderex"
-	(echo "SET ROLE cyderex;"; cat "$repo"/Database/{maint,app,seed}.sql) | psql_pg -d app -v state="$state"
+	(echo "SET ROLE cyderex;"; cat "$repo"/Database/{maint,app,seed}.sql) | psql_pg -d app -v state="$state" -v hostkey="$hostkey"
 	(echo "SET ROLE cyderex;"; cat "$repo"/Database/{maint,dw}.sql) | psql_pg -d dw
 	echo "$sum" | as_pg tee "$pgdata/loaded" >/dev/null
 fi

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the warehouse's SFTP server for OblaRel's download: Debian's openssh-server on 127.0.0.1 port 22
-# (run as root), with the user and password of the settings seed and its folder SwatFtpPath (with archiv/).
+# (run as root), with the user and password of the settings seed and its folder SwatFtpPath (with archiv/);
+# writes the server's host key fingerprint to .state/ssh/fingerprint (run stubs/pg.sh after it).
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 state=$repo/.state
@@ -26,5 +27,9 @@ ForceCommand internal-sftp
 CONF
 if ! (exec 3<>/dev/tcp/127.0.0.1/22) 2>/dev/null; then
 	/usr/sbin/sshd -f "$state/ssh/sshd_config"
+	for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/22) 2>/dev/null && break; sleep 0.1; done
 fi
+# the server's host key fingerprint in WinSCP's form, for the setting SwatFtpHostKeyFingerprint (stubs/pg.sh seeds it)
+fp=$(ssh-keyscan -t ed25519 127.0.0.1 2>/dev/null | ssh-keygen -lf - | awk '{print $2}')
+echo "ssh-ed25519 255 ${fp#SHA256:}=" > "$state/ssh/fingerprint"
 echo "SFTP server on 127.0.0.1:22 (user swat, folder $state/sftp/outbound)"

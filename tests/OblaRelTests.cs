@@ -68,6 +68,7 @@ namespace CydeRex.Tests
 			TellaNex.SwatFtpHost = TellaNex.SwatFtpUser = TellaNex.SwatFtpPassword = TellaNex.SwatFtpPath = " ";
 			log = Behind.Log(() => Assert.Equal(0, CheckSettings()));
 			Assert.Contains("Setting 'SwatFtpPath' value ' ' is invalid, execution can proceed, but new files will not be downloaded", log);
+			Assert.Equal(0, Behind.Call(OblaRel, "DownloadNewFiles"));
 		}
 
 		[Fact]
@@ -107,13 +108,14 @@ namespace CydeRex.Tests
 			Assert.Equal(("001234", (short)12, 19m), (sp.SupplierSku, sp.PackageSize, sp.ProductCost));
 			Assert.Equal("LOWHSE", db.SupplierProduct.GetPrimary(A, 1).SupplierId);
 
-			// MISC HOST CHANGES, HOST COST ALLOWANCE, COST HOST INCREASE
+			// MISC HOST CHANGES, HOST COST ALLOWANCE, COST HOST INCREASE (the last two with a row of an unknown warehouse, skipped)
 			Assert.Contains("2 lines in section, 0 adds, 1 changes, 0 up-to-date, 1 skipped", log);
 			var allowance = db.AllowanceBatchHeader.Where("Description=@d", new { d = "LOWHSE ALLOW 12/06/2026 - 12/12/2026" }).Single();
 			Assert.Equal(0.50m, db.AllowanceBatchDetail.Get(allowance.BatchId, A).AllowanceAmount);
 			var cost = db.CostBatchHeader.Where("Description=@d", new { d = "LOWHSE FCOST 12/06/2026" }).Single();
 			Assert.Equal((17.50m, (short)12), (db.CostBatchDetail.Get(cost.BatchId, A).Cost, db.CostBatchDetail.Get(cost.BatchId, A).PackSize));
 			Assert.Contains("Upc 0499999999999 not on file, skipping", log);
+			Assert.Equal(2, log.Split("Invalid SWAT warehouse 'XXWHSE', skipping").Length - 1);
 
 			// RETAIL HOST DECREASE (with its multi-price slot and a price that does not parse), TRP HOST, BOV HOST AD, WEEKLY HOST AD
 			Assert.Contains("Invalid PriceAmt: ABC", log);
@@ -142,9 +144,16 @@ namespace CydeRex.Tests
 		{
 			var remote = Path.Combine(TellaNex.SwatFtpPath, $"swat{Guid.NewGuid():N}.dat");
 			File.Copy(Path.Combine(AppContext.BaseDirectory, "data/swat.dat"), remote);
-			var time = new DateTime(2026, 12, 6, 9, 30, 0);
+			var time = new DateTime(2026, 12, 6, 21, 30, 0);
 			File.SetLastWriteTime(remote, time);
-			var localName = $"{Path.GetFileNameWithoutExtension(remote)}_20261206_093000.dat";
+			var localName = $"{Path.GetFileNameWithoutExtension(remote)}_20261206_213000.dat";
+
+			// a server whose host key is not the one in the settings is not trusted
+			var fingerprint = TellaNex.SwatFtpHostKeyFingerprint;
+			TellaNex.SwatFtpHostKeyFingerprint = "ssh-ed25519 255 " + new string('A', 43) + "=";
+			Assert.ThrowsAny<Exception>(() => Behind.Call(OblaRel, "DownloadNewFiles"));
+			Assert.True(File.Exists(remote));
+			TellaNex.SwatFtpHostKeyFingerprint = fingerprint;
 
 			Assert.Equal(1, Behind.Call(OblaRel, "DownloadNewFiles"));
 			var local = Path.Combine(TellaNex.SwatLocalPath, localName);

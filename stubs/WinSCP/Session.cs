@@ -19,7 +19,7 @@ namespace WinSCP
 		public string UserName { get; set; }
 		public string Password { get; set; }
 		public Protocol Protocol { get; set; }
-		public bool GiveUpSecurityAndAcceptAnySshHostKey { get; set; }
+		public string SshHostKeyFingerprint { get; set; }
 		public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(15);
 	}
 
@@ -56,7 +56,8 @@ namespace WinSCP
 			var info = new ConnectionInfo(options.HostName, options.PortNumber == 0 ? 22 : options.PortNumber, options.UserName,
 				new PasswordAuthenticationMethod(options.UserName, options.Password)) { Timeout = options.Timeout };
 			client = new SftpClient(info) { OperationTimeout = Timeout };
-			client.HostKeyReceived += (s, e) => e.CanTrust = options.GiveUpSecurityAndAcceptAnySshHostKey;
+			// WinSCP's SHA-256 form, "ssh-ed25519 255 <base64>=": the key only is trusted whose checksum that is
+			client.HostKeyReceived += (s, e) => e.CanTrust = options.SshHostKeyFingerprint?.Split(' ').Last().TrimEnd('=') == e.FingerPrintSHA256;
 			WriteLog($"open sftp://{options.UserName}@{options.HostName}");
 			client.Connect();
 		}

@@ -155,10 +155,15 @@ namespace CydeRex
             if (String.IsNullOrWhiteSpace( Settings.TellaNex.SwatFtpPath ))
                 Log.Warning($"Setting '{nameof(Settings.TellaNex.SwatFtpPath)}' value '{Settings.TellaNex.SwatFtpPath}' is invalid, execution can proceed, but new files will not be downloaded");
 
+            if (String.IsNullOrWhiteSpace( Settings.TellaNex.SwatFtpHostKeyFingerprint ))
+                Log.Warning($"Setting '{nameof(Settings.TellaNex.SwatFtpHostKeyFingerprint)}' value '{Settings.TellaNex.SwatFtpHostKeyFingerprint}' is invalid, execution can proceed, but new files will not be downloaded");
+
             return issues;
         }
         private static Int32 DownloadNewFiles()
         {
+            if (new[] { Settings.TellaNex.SwatFtpHost, Settings.TellaNex.SwatFtpUser, Settings.TellaNex.SwatFtpPassword, Settings.TellaNex.SwatFtpPath, Settings.TellaNex.SwatFtpHostKeyFingerprint }.Any(String.IsNullOrWhiteSpace))
+                return 0; //CheckSettings has warned that new files will not be downloaded
             Log.Debug("checking for new files");
             var sessionOpt = new SessionOptions()
             {
@@ -166,7 +171,7 @@ namespace CydeRex
                 UserName = Settings.TellaNex.SwatFtpUser,
                 Password = Settings.TellaNex.SwatFtpPassword,
                 Protocol = Protocol.Sftp,
-                GiveUpSecurityAndAcceptAnySshHostKey =  true,
+                SshHostKeyFingerprint = Settings.TellaNex.SwatFtpHostKeyFingerprint,
             };
             int count = 0;
             using (Session session = new Session())
@@ -187,7 +192,7 @@ namespace CydeRex
 
                     if (file.Name.ToUpper().EndsWith(".DAT"))
                     {
-                        var localName = $"{Path.GetFileNameWithoutExtension(file.Name)}_{ file.LastWriteTime:yyyyMMdd_hhmmss}.dat";
+                        var localName = $"{Path.GetFileNameWithoutExtension(file.Name)}_{ file.LastWriteTime:yyyyMMdd_HHmmss}.dat";
                         var localPath = Path.Combine(Settings.TellaNex.SwatLocalPath, localName);
                         Log.Debug($"\tdownloading {file.FullName}, {file.Length:n0} bytes to {localPath}");
                         TransferOptions transferOptions = new TransferOptions
@@ -508,7 +513,12 @@ namespace CydeRex
                 return result;
             }
 
-            var supplier = _whseSupplier[allow.Warehouse];
+            if (!_whseSupplier.TryGetValue(allow.Warehouse, out Supplier supplier))
+            {
+                Log.Warning($"Invalid SWAT warehouse '{allow.Warehouse}', skipping");
+                result.DidSkip = true;
+                return result;
+            }
             var spProduct = db.SupplierProduct.Get(cd, supplier.SupplierId);
             if (spProduct == null)
             {
@@ -609,7 +619,12 @@ namespace CydeRex
                 result.DidSkip = true;
                 return result;
             }
-            var supplier = _whseSupplier[cost.Warehouse];
+            if (!_whseSupplier.TryGetValue(cost.Warehouse, out Supplier supplier))
+            {
+                Log.Warning($"Invalid SWAT warehouse '{cost.Warehouse}', skipping");
+                result.DidSkip = true;
+                return result;
+            }
             var spProduct = db.SupplierProduct.Get(cd, supplier.SupplierId);
             if (spProduct == null)
             {

@@ -26,6 +26,7 @@ namespace CydeRex.Settings
 		public static string SwatFtpUser { get; set; }
 		public static string SwatFtpPassword { get; set; }
 		public static string SwatFtpPath { get; set; }
+		public static string SwatFtpHostKeyFingerprint { get; set; }
 		public static string SwatFpriceBatchPrefix { get; set; }
 		public static int SwatFpriceBatchType { get; set; }
 		public static bool SwatFpriceAutoRelease { get; set; }
