@@ -184,9 +184,8 @@ namespace CydeRex
 
                 Log.Debug($"\tlisting *.dat in {Settings.TellaNex.SwatFtpPath}");
                 RemoteDirectoryInfo directory = session.ListDirectory(Settings.TellaNex.SwatFtpPath);
-                foreach (var fileObj in directory.Files)
+                foreach (RemoteFileInfo file in directory.Files)
                 {
-                    var file = fileObj as RemoteFileInfo;
                     if (file.IsDirectory)
                         continue;
 
@@ -346,11 +345,11 @@ namespace CydeRex
                                 break;
                         }
                         if (currentTable != SilTable.None)
-                            Log.Information("PROCESSING: BatchType:{A}, OriginDate:{B}, Dest Identifier:{C}, Desription:{D}", header.H01_BatchType, header.H07_OriginDate, header.H04_DestinationIdentifer, header.H13_BatchDescription);
+                            Log.Information("PROCESSING: BatchType:{BatchType}, OriginDate:{OriginDate}, Dest Identifier:{DestinationIdentifier}, Desription:{BatchDescription}", header.H01_BatchType, header.H07_OriginDate, header.H04_DestinationIdentifer, header.H13_BatchDescription);
                         else
                         {
                             if (header.H13_BatchDescription != "0000000LOAD FDRSG DATA DICTIONARY")
-                                Log.Error("SKIPPING: BatchType:{A}, OriginDate:{B}, Dest Identifier:{C}, Desription:{D}", header.H01_BatchType, header.H07_OriginDate, header.H04_DestinationIdentifer, header.H13_BatchDescription);
+                                Log.Error("SKIPPING: BatchType:{BatchType}, OriginDate:{OriginDate}, Dest Identifier:{DestinationIdentifier}, Desription:{BatchDescription}", header.H01_BatchType, header.H07_OriginDate, header.H04_DestinationIdentifer, header.H13_BatchDescription);
                         }
                         adds = 0;
                         changes = 0;
@@ -608,7 +607,7 @@ namespace CydeRex
             catch (Exception caughtEx)
             {
                 Log.Error(caughtEx, "un-parsable cost change date");
-                Log.Warning("unparsable cost change date - using today (Upc:{A}, Cost:{B}, Date:{C})", cd, costAmt, effDate);
+                Log.Warning("unparsable cost change date - using today (Upc:{Upc}, Cost:{Cost}, Date:{Date})", cd, costAmt, effDate);
             }
 
             //product object and whse-supplier
@@ -1020,7 +1019,7 @@ namespace CydeRex
             catch (Exception caughtEx)
             {
                 Log.Error(caughtEx, "un-parsable price change date");
-                Log.Warning("unparsable price change date - using today (Upc:{A}, PriceAmt:{B}, StartDate:{C})", cd, fprice.PriceAmt, fprice.JStartDate);
+                Log.Warning("unparsable price change date - using today (Upc:{Upc}, PriceAmt:{PriceAmt}, StartDate:{StartDate})", cd, fprice.PriceAmt, fprice.JStartDate);
             }
 
             var description = string.Format("{0:0000} {1} {2} {3:MM/dd/yy}",
@@ -1067,7 +1066,7 @@ namespace CydeRex
             {
                 //check changes
                 bool updRec = false;
-                if ((Int32?)batchDetail.BatchDealQty != priceQty)
+                if (batchDetail.BatchDealQty != priceQty)
                 {
                     batchDetail.BatchDealQty = priceQty;
                     updRec = true;
@@ -1077,7 +1076,7 @@ namespace CydeRex
                     batchDetail.BatchSpecialPrice = priceVal;
                     updRec = true;
                 }
-                if ((Int32?)batchDetail.BatchMultiPriceGroup != priceSlot)
+                if (batchDetail.BatchMultiPriceGroup != priceSlot)
                 {
                     batchDetail.BatchMultiPriceGroup = priceSlot;
                     updRec = true;
@@ -1211,7 +1210,7 @@ namespace CydeRex
             {
                 //check changes
                 bool updRec = false;
-                if ((Int32?)batchDetail.BatchDealQty != priceQty)
+                if (batchDetail.BatchDealQty != priceQty)
                 {
                     batchDetail.BatchDealQty = priceQty;
                     updRec = true;
@@ -1350,7 +1349,7 @@ namespace CydeRex
             {
                 //check changes
                 bool updRec = false;
-                if ((Int32?)batchDetail.BatchDealQty != priceQty)
+                if (batchDetail.BatchDealQty != priceQty)
                 {
                     batchDetail.BatchDealQty = priceQty;
                     updRec = true;
@@ -1384,12 +1383,12 @@ namespace CydeRex
                 if (c == '\'' && prevChar != '\'')
                     inQuote = !inQuote;
 
-                if (c == (char)13)
+                if (c == '\r')
                 {
                     //eat cr and track line count
                     continue;
                 }
-                else if (c == (char)10)
+                else if (c == '\n')
                 {
                     _fileLineCount++;
                     continue;
@@ -1403,11 +1402,11 @@ namespace CydeRex
                     break;
 
             }
-            while (sr.Peek() != (char)13 && sr.Peek() != (char)10)
+            while (sr.Peek() != '\r' && sr.Peek() != '\n')
                 sr.Read();  //discard the trailing crlf
-            if (sr.Peek() == (char)13)
+            if (sr.Peek() == '\r')
                 sr.Read();
-            if (sr.Peek() == (char)10)
+            if (sr.Peek() == '\n')
             {
                 sr.Read();
                 _fileLineCount++;

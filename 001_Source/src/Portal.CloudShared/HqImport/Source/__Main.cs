@@ -178,7 +178,7 @@ namespace CydeRex.Hq
 				return false;
 			}
 
-			// [0] test whether it's a dataset package or db batch package
+			// test whether it's a dataset package or db batch package
 			bool isDatasetPackage = false;
 			using( ZipArchive za = new ZipArchive( path ) ) {
 				isDatasetPackage = za.FileExists( "ZippedDataset.xml" );
@@ -289,7 +289,6 @@ namespace CydeRex.Hq
 			MemoryStream ms = ReadZipFileToMemoryStream( path );
 			Log.Debug( "Loading dataset..." );
 
-			// NOTE: keep the "using" structure;
 			using( DataSet ds = new DataSet() ) {
 				ms.Seek( 0, SeekOrigin.Begin );
 				ds.ReadXml( ms );
@@ -380,11 +379,11 @@ namespace CydeRex.Hq
 
 				name = string.Format( "@r{0}seq", rowCountReset );
 				valList += name + ", ";
-				parameters.Add( new SqlParameter( name, (object) ( rowCountTotal + 1 ) ) );
+				parameters.Add( new SqlParameter( name, rowCountTotal + 1 ) );
 
 				name = string.Format( "@r{0}loaded", rowCountReset );
 				valList += name;
-				parameters.Add( new SqlParameter( name, (object) DateTime.Now ) );
+				parameters.Add( new SqlParameter( name, DateTime.Now ) );
 
 				sbSql.AppendFormat( "INSERT INTO {0} ({1}) VALUES ({2})\r\n", stagingTableName, colList, valList );
 				rowCountReset++;
@@ -430,7 +429,7 @@ namespace CydeRex.Hq
 			}
 			MemoryStream ms = new MemoryStream();
 			using( ZipInputStream zis = new ZipInputStream( fs ) ) {
-				ZipEntry zipEntry = zis.GetNextEntry();  // dummy entry
+				zis.GetNextEntry();  // dummy entry
 
 				int bufSize = 4096;
 				byte[] buf = new byte[ bufSize ];
@@ -649,7 +648,6 @@ namespace CydeRex.Hq
 
 			if( pb.DetailDeletes.Count > 0 ) {
 				Log.Debug( "\t\t\tdelete {0} details", pb.DetailDeletes.Count );
-				List<string> upcDeleted = new List<string>();
 				foreach( var d in pb.DetailDeletes ) {
 					ProductBatchDetail pbd = db.ProductBatchDetail.Get( d.BatchId, d.UPC );
 					if( pbd != null )

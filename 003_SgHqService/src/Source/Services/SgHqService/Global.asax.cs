@@ -13,7 +13,6 @@ using ServiceStack.Text;
 using CydeRex;
 using CydeRex.Data;
 using CydeRex.Data.AppDb;
-using LDataAccessAdapterBase = SD.LLBLGen.Pro.ORMSupportClasses.DataAccessAdapterBase;
 
 namespace SgHqService
 {
@@ -75,7 +74,7 @@ namespace SgHqService
 			{
 				try
 				{
-					var asm = Assembly.LoadFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, files[i]));
+					Assembly.LoadFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, files[i]));
 				}
 				catch (Exception)
 				{
@@ -101,7 +100,7 @@ namespace SgHqService
 							using (var d = new CTS.Common.Serialization.XmlDeserializer())
 							{
 								d.IgnoreCreationErrors = true;
-								var o = d.Deserialize(r.prop_set_value);
+								d.Deserialize(r.prop_set_value);
 							}
 						}
 					}

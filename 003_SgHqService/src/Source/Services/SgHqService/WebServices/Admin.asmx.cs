@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Web;
 using System.Web.Services;
 using CTS.Common;
-using LDataAccessAdapterBase = SD.LLBLGen.Pro.ORMSupportClasses.DataAccessAdapterBase;
 
 namespace CydeRex.Hq.WebServices
 {

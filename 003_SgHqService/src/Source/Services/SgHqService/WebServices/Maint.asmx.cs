@@ -14,7 +14,6 @@ using CydeRex.Shared.Biz;
 using CydeRex.Shared.Dal.DatabaseSpecific;
 using CydeRex.Shared.Dal.EntityClasses;
 using CydeRex.Shared.Dal.HelperClasses;
-using LDataAccessAdapterBase = SD.LLBLGen.Pro.ORMSupportClasses.DataAccessAdapterBase;
 
 namespace CydeRex.Hq.WebServices
 {
@@ -123,7 +122,6 @@ namespace CydeRex.Hq.WebServices
 				report.SaveToDisk(CTS.Framework.Settings.ErrorHandlingSettings.ErrorReportsPath, asm);
 				report.SaveToDb(DataController.DefaultConnection.ConnectString);
 
-				response.Status.ErrorMessage = ex.Message;
 				response.Status.ErrorMessage = ex.ToString();
 				response.Status.Successful = false;
 			}
