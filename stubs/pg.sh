@@ -41,7 +41,7 @@ fi
 
 mkdir -p "$state/hqimport" "$state/swat"
 cs="Data Source=127.0.0.1,$port;User ID=cyderex;Password=cyderex"
-for dir in "$repo/bin/InstanceData" "$repo/003_SgHqService/src/Source/Services/InstanceData"; do
+for dir in "$repo/bin/InstanceData" "$repo/src/Source/Services/InstanceData"; do
 	mkdir -p "$dir"
 	echo "[{\"Name\":\"ServerApps\",\"AppConnectString\":\"$cs;Initial Catalog=app\",\"DwConnectString\":\"$cs;Initial Catalog=dw\"}]" > "$dir/connections.json"
 	echo ChainHq > "$dir/InstanceType.txt"

@@ -5,7 +5,7 @@
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 state=$repo/.state/web
-site=$repo/003_SgHqService/src/Source/Services/SgHqService
+site=$repo/src/Source/Services/SgHqService
 port=${CYDEREX_WEB_PORT:-8380}
 fcgi=$((port + 1))
 

@@ -110,7 +110,7 @@ namespace CydeRex.Tests
 		[Fact]
 		public void SecurityPrincipalIsNamedAsAsked()
 		{
-			var site = Assembly.LoadFrom(Path.Combine(Behind.Repo, "003_SgHqService/src/Source/Services/SgHqService/bin/SgHqService.dll"));
+			var site = Assembly.LoadFrom(Path.Combine(Behind.Repo, "src/Source/Services/SgHqService/bin/SgHqService.dll"));
 			IPrincipal Create(string name) => (IPrincipal)site.GetType("CydeRex.Hq.WebServices.WsUtils").GetMethod("CreateSecurityPrincipal").Invoke(null, new object[] { name });
 			Assert.Equal("clerk", Create("clerk").Identity.Name);
 			Assert.Equal("n/a", Create("").Identity.Name);
