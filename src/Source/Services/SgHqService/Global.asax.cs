@@ -33,7 +33,7 @@ namespace SgHqService
 		protected void Application_Error(object sender, EventArgs e)
 		{
 			var ex = Server.GetLastError();
-			Log.Error("Application_Error", ex);
+			Log.Error(ex, "Application_Error");
 
 			try
 			{
@@ -46,7 +46,7 @@ namespace SgHqService
 			}
 			catch (Exception ex2)
 			{
-				Log.Error("Application_Error: unable to create crash report", ex2);
+				Log.Error(ex2, "Application_Error: unable to create crash report");
 			}
 		}
 
@@ -160,7 +160,7 @@ namespace SgHqService
 			}
 			catch (Exception ex1)
 			{
-				Log.Error("Startup error", ex1);
+				Log.Error(ex1, "Startup error");
 				try
 				{
 					var asm = Assembly.GetExecutingAssembly();
@@ -172,7 +172,7 @@ namespace SgHqService
 				}
 				catch (Exception ex2)
 				{
-					Log.Error("Inner startup error", ex2);
+					Log.Error(ex2, "Inner startup error");
 				}
 			}
 		}

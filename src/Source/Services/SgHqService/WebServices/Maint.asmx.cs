@@ -95,9 +95,8 @@ namespace CydeRex.Hq.WebServices
 					}
 
 					var filePath = Path.Combine(importDir, fileName);
-					var file = File.Create(filePath);
-					file.Write(maintenanceBatchUploadRequest.Data, 0, maintenanceBatchUploadRequest.Data.Length);
-					file.Close();
+					using (var file = File.Create(filePath))
+						file.Write(maintenanceBatchUploadRequest.Data, 0, maintenanceBatchUploadRequest.Data.Length);
 
 					var qe = new MaintQueueEntity();
 					qe.ProfileName = maintenanceBatchUploadRequest.ProfileName;
@@ -113,7 +112,7 @@ namespace CydeRex.Hq.WebServices
 			}
 			catch (Exception ex)
 			{
-				Log.Error("UploadMaintenanceBatch error", ex);
+				Log.Error(ex, "UploadMaintenanceBatch error");
 
 				var asm = Assembly.GetExecutingAssembly();
 				var report = new ExceptionReport(ex, asm);
